@@ -113,7 +113,8 @@ namespace NationalInstruments.Skyline.WebSocketUtilities
 
         private Task CreateSocketAndConnectAsync()
         {
-            // The previous socket is replaced but not disposed here.
+            // The previous socket, from a failed attempt or a closed connection, is disposed first.
+            _webSocket?.Dispose();
             _webSocket = _webSocketFactory.CreateClientWebSocket();
 
             _webSocket.KeepAliveInterval = TimeSpan.FromSeconds(30);
@@ -127,7 +128,7 @@ namespace NationalInstruments.Skyline.WebSocketUtilities
             // once the close handshake completes.
             _connectRetryCancellationTokenSource.Cancel();
             _closing = true;
-            if (_webSocket.State == ClientWebSocketState.Open)
+            if (_webSocket?.State == ClientWebSocketState.Open)
             {
                 await _webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure,
                     "WebSocket closure requested by client", CancellationToken.None).ConfigureAwait(false);
@@ -245,7 +246,7 @@ namespace NationalInstruments.Skyline.WebSocketUtilities
                     CloseAsync().Wait();
                 }
 
-                _webSocket.Dispose();
+                _webSocket?.Dispose();
                 _connectRetryCancellationTokenSource.Dispose();
                 _disposed = true;
             }

@@ -18,6 +18,7 @@ namespace NationalInstruments.Skyline.WebSocketUtilities.Tests
 
             Assert.Equal(3, harness.Sockets.Count);
             Assert.Equal(ClientWebSocketState.Open, harness.Sockets[2].State);
+            Assert.Equal(new[] { true, true, false }, harness.Sockets.Select(socket => socket.Disposed));
         }
 
         [Theory]

@@ -65,6 +65,7 @@ namespace NationalInstruments.Skyline.WebSocketUtilities.Tests
 
             WaitUntil(() => harness.Sockets.Count == 2 && harness.Sockets[1].Sent.Count == 1);
             var socket = harness.Sockets[1];
+            Assert.True(harness.Sockets[0].Disposed);
             Assert.Equal("session-key-2", socket.RequestHeaders["x-ni-api-key"]);
             Assert.Equal(SubscribeRequest, socket.Sent.Single());
             socket.Deliver(WorkspaceMessage("id-1", "Reconnected", true, false));
@@ -105,6 +106,12 @@ namespace NationalInstruments.Skyline.WebSocketUtilities.Tests
 
             Assert.Equal(WebSocketCloseStatus.NormalClosure, harness.Sockets[0].CloseStatus);
             Assert.True(harness.Sockets[0].Disposed);
+        }
+
+        [Fact]
+        public void DisposeBeforeConnectAsyncDoesNotThrow()
+        {
+            new ClientHarness().Client.Dispose();
         }
 
         private static void AssertWorkspace(AuthWorkspace workspace, string id, string name, bool enabled, bool isDefault)
