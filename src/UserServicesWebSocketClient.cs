@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Auth;
+using NationalInstruments.Skyline.MessageBus.Interfaces;
 using Constants = NationalInstruments.Skyline.MessageBus.Constants;
 
 namespace NationalInstruments.Skyline.WebSocketUtilities
@@ -22,7 +23,7 @@ namespace NationalInstruments.Skyline.WebSocketUtilities
             IClientWebSocketFactory webSocketFactory,
             IUserServicesFacade userServices,
             TimeSpan totalConnectRetryDuration,
-            NationalInstruments.Skyline.MessageBus.Interfaces.ITraceLogger traceLogger,
+            ITraceLogger traceLogger,
             string whitelistedApiKey,
             Uri customWebSocketUri = null)
             : this(
@@ -41,7 +42,7 @@ namespace NationalInstruments.Skyline.WebSocketUtilities
             IDurationGenerator durationGenerator,
             TimeSpan totalConnectRetryDuration,
             IUserServicesFacade userServices,
-            NationalInstruments.Skyline.MessageBus.Interfaces.ITraceLogger traceLogger,
+            ITraceLogger traceLogger,
             string whitelistedApiKey,
             Uri customWebSocketUri = null)
             : base(webSocketFactory, durationGenerator, totalConnectRetryDuration, traceLogger)
